@@ -1,0 +1,15 @@
+namespace Seamless.Client;
+
+public enum LinkState
+{
+    /// <summary>Первое подключение.</summary>
+    Connecting,
+    /// <summary>Подключено, normal-режим.</summary>
+    Online,
+    /// <summary>Соединение потеряно, идёт переподключение.</summary>
+    Reconnecting,
+    /// <summary>Сервер недоступен: первый запуск (не дождались) или переподключение исчерпано.</summary>
+    Failed,
+    /// <summary>Штатное завершение.</summary>
+    Closed,
+}

@@ -1,0 +1,99 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
+
+namespace Seamless.Client;
+
+/// <summary>
+/// Рабочие области/DPI/рамки — измерения Win32 по монитору окна.
+/// Никакая математика размещения здесь не решает: только факты ОС →
+/// <see cref="WindowPlacement"/>.
+/// </summary>
+internal static class MonitorHelper
+{
+    private const uint DefaultToNearest = 2; // MONITOR_DEFAULTTONEAREST
+    private const int SM_CXSIZEFRAME = 32;
+    private const int SM_CYSIZEFRAME = 33;
+    private const int SM_CYCAPTION = 4;
+    private const int SM_CXPADDEDBORDER = 92;
+
+    [DllImport("user32.dll")] private static extern IntPtr MonitorFromWindow(IntPtr h, uint flags);
+    [DllImport("user32.dll")] private static extern IntPtr MonitorFromPoint(POINT p, uint flags);
+    [DllImport("user32.dll")] private static extern bool GetMonitorInfoW(IntPtr mon, ref MONITORINFO info);
+    [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT p);
+    [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr h, out RECT r);
+    [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr h);
+    [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr h);
+    [DllImport("user32.dll")] private static extern int GetSystemMetricsForDpi(int index, uint dpi);
+    [DllImport("shcore.dll")] private static extern int GetDpiForMonitor(IntPtr mon, int type, out uint x, out uint y);
+
+    public static IntPtr MonitorOfWindow(IntPtr hwnd) => MonitorFromWindow(hwnd, DefaultToNearest);
+
+    public static IntPtr MonitorOfPoint(int x, int y)
+        => MonitorFromPoint(new POINT { X = x, Y = y }, DefaultToNearest);
+
+    public static IntPtr MonitorOfCursor()
+        => GetCursorPos(out POINT p) ? MonitorOfPoint(p.X, p.Y) : IntPtr.Zero;
+
+    /// <summary>Рабочая область монитора (без TaskBar), device px.</summary>
+    public static PxRect WorkArea(IntPtr monitor)
+    {
+        var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
+        if (monitor != IntPtr.Zero && GetMonitorInfoW(monitor, ref info))
+            return new PxRect(info.rcWork.Left, info.rcWork.Top,
+                info.rcWork.Right - info.rcWork.Left, info.rcWork.Bottom - info.rcWork.Top);
+        var wa = SystemParameters.WorkArea;
+        return new PxRect((int)wa.Left, (int)wa.Top, (int)wa.Width, (int)wa.Height);
+    }
+
+    public static PxRect Bounds(IntPtr monitor)
+    {
+        var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
+        if (monitor != IntPtr.Zero && GetMonitorInfoW(monitor, ref info))
+            return new PxRect(info.rcMonitor.Left, info.rcMonitor.Top,
+                info.rcMonitor.Right - info.rcMonitor.Left, info.rcMonitor.Bottom - info.rcMonitor.Top);
+        return new PxRect(0, 0, (int)SystemParameters.PrimaryScreenWidth, (int)SystemParameters.PrimaryScreenHeight);
+    }
+
+    public static uint Dpi(IntPtr monitor)
+    {
+        if (monitor == IntPtr.Zero || GetDpiForMonitor(monitor, 0, out uint dx, out _) != 0 || dx <= 0)
+            return 96; // DPI не получен — считаем монитор 100%
+        return dx;
+    }
+
+    /// <summary>
+    /// Рамка окна по метрикам ОС для DPI монитора (GetSystemMetricsForDpi,
+    /// не хардкод). Верх включает заголовок окна.
+    /// </summary>
+    public static FrameInsets Frame(uint dpi)
+    {
+        int padded = GetSystemMetricsForDpi(SM_CXPADDEDBORDER, dpi);
+        int sizeX = GetSystemMetricsForDpi(SM_CXSIZEFRAME, dpi);
+        int sizeY = GetSystemMetricsForDpi(SM_CYSIZEFRAME, dpi);
+        int caption = GetSystemMetricsForDpi(SM_CYCAPTION, dpi);
+        int hx = sizeX + padded;
+        int vy = sizeY + padded + caption;
+        return new FrameInsets(hx, vy, hx, hx);
+    }
+
+    /// <summary>Внешняя рамка окна (GetWindowRect), device px. null — скрыто/свернуто.</summary>
+    public static PxRect? OuterRect(IntPtr hwnd)
+    {
+        if (hwnd == IntPtr.Zero || !IsWindowVisible(hwnd) || IsIconic(hwnd)) return null;
+        if (!GetWindowRect(hwnd, out RECT r)) return null;
+        return new PxRect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
+    }
+
+    /// <summary>OuterRect без требования видимости.</summary>
+    public static PxRect? OuterRectAny(IntPtr hwnd)
+    {
+        if (hwnd == IntPtr.Zero || !GetWindowRect(hwnd, out RECT r)) return null;
+        return new PxRect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
+    }
+
+    [StructLayout(LayoutKind.Sequential)] private struct MONITORINFO { public int cbSize; public RECT rcMonitor; public RECT rcWork; public uint dwFlags; }
+    [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X, Y; }
+    [StructLayout(LayoutKind.Sequential)] private struct RECT { public int Left, Top, Right, Bottom; }
+}

@@ -9,15 +9,20 @@ using System.Threading.Tasks;
 
 namespace Seamless.Core;
 
-public record Message
+public partial record Message
 {
     public Message() { }
 
     public string Type => GetType().Name;
 
+    // Keyed on Type here: Message's `t` table (Protocol.cs) is set aside for these options alone.
     private static readonly JsonSerializerOptions Op = new()
     {
-        Converters = { new MessageConverter() }
+        Converters = { new MessageConverter() },
+        TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver
+        {
+            Modifiers = { ti => { if (ti.Type == typeof(Message)) ti.PolymorphismOptions = null; } }
+        }
     };
 
     public async Task Send(WebSocket Socket, CancellationToken Ct = default)

@@ -64,7 +64,7 @@ namespace Seamless.Core;
 [JsonDerivedType(typeof(WorkerLog), "w.log")]
 [JsonDerivedType(typeof(WorkerShutdown), "w.stop")]
 [JsonDerivedType(typeof(WorkerHold), "w.hold")]
-public abstract record Message
+public abstract partial record Message
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public long Seq { get; init; }

@@ -74,3 +74,33 @@ public sealed record MeResponse(
     string Username,
     bool IsAdmin
 );
+/// <summary>
+/// Body of /api/launch: the application to open and its optional arguments.
+/// </summary>
+public sealed record LaunchRequest(string App, string? Args);
+/// <summary>
+/// Answer of /api/launch: Error says why when Ok is false; Pid is the process started.
+/// </summary>
+public sealed record LaunchResponse(bool Ok, string? Error, int Pid);
+/// <summary>
+/// Answer of /api/files/stage: where the server staged the uploaded file.
+/// </summary>
+public sealed record StageResponse(string Path);
+/// <summary>
+/// Body of /api/certificates/a1: an A1 certificate (.pfx) to install on the server.
+/// </summary>
+public sealed record CertInstallRequest(string FileName, string PfxBase64, string? Password, bool Exportable);
+/// <summary>
+/// Answer of /api/certificates/a1 (and the worker's result): Error when Ok is false, else what was
+/// installed, with the warnings about it.
+/// </summary>
+public sealed record CertInstallResponse(
+    bool Ok,
+    string? Error,
+    string? Subject,
+    string? Issuer,
+    string? Thumbprint,
+    DateTime? NotAfter,
+    bool HasPrivateKey,
+    bool Exportable,
+    string[] Warnings);

@@ -1,5 +1,3 @@
-using Seamless.Settings;
-
 namespace Seamless.Core;
 
 /// <summary>An account as sent to admins (no password material).</summary>

@@ -4,5 +4,5 @@ using System.Windows.Controls;
 using Seamless.Core;
 namespace Seamless.Client;
 public sealed record LogEntry(DateTime Time, LogSeverity Level, string Text) {
-    public string Tag => Level switch { LogSeverity.Trace or LogSeverity.Debug => "DBG", LogSeverity.Info => "INF", LogSeverity.Warning => "WRN", _ => "ERR" };
+    public string Tag => Level switch { LogSeverity.Trace or LogSeverity.Debug => "DBG", LogSeverity.Information => "INF", LogSeverity.Warning => "WRN", _ => "ERR" };
 }

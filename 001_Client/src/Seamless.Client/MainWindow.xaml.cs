@@ -316,6 +316,10 @@ public partial class MainWindow : Window, IDisposable
                 text = "Desconectado.";
                 color = Ui.Muted;
                 break;
+            case LinkState.Ended:
+                text = LinkText.Text;   // OnSessionEnded wrote why
+                color = Ui.Muted;
+                break;
             default:
                 text = "Conectando…";
                 color = Ui.Muted;

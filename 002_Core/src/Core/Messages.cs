@@ -2,7 +2,7 @@ namespace Seamless.Core;
 
 // COM port messages
 public sealed record ComOpen(int Id, string Port) : Message;
-public sealed record ComOpenResult(int Id, bool Ok, string Error, int Modem) : Message;
+public sealed record ComOpenResult(int Id, bool Ok, string Error, int Modem = 0) : Message;
 public sealed record ComWrite(int Id, byte[] Data) : Message;
 public sealed record ComData(int Id, byte[] Data) : Message;
 public sealed record ComConfig(int Id, byte[] Dcb) : Message;

@@ -20,5 +20,5 @@ public sealed record FocusRequest(int Id) : Message;
 
 public sealed record RefreshRequest(int Id) : Message;
 
-public sealed record FileDialogResult(int DialogId, string LocalPath, string StagedPath, bool Folder = false)
+public sealed record FileDialogResult(int DialogId, string LocalPath, string StagedPath = null, bool Folder = false)
     : Message;

@@ -2,6 +2,8 @@ namespace Seamless.Client;
 
 public enum LinkState
 {
+    /// <summary>Not connected yet: nothing has been tried.</summary>
+    Offline,
     /// <summary>Первое подключение.</summary>
     Connecting,
     /// <summary>Подключено, normal-режим.</summary>
@@ -12,4 +14,6 @@ public enum LinkState
     Failed,
     /// <summary>Штатное завершение.</summary>
     Closed,
+    /// <summary>The server ended the session on purpose (logoff, taken by another device or window).</summary>
+    Ended,
 }

@@ -77,7 +77,7 @@ public static class WindowPlacement
     /// 23.3 letterbox: масштаб только вниз, содержимое по центру клиентской
     /// области. Возвращает масштаб и прямоугольник содержимого.
     /// </summary>
-    public static (double scale, PxRect rect) FullscreenLayout(int clientW, int clientH, int remoteW, int remoteH)
+    public static (double Scale, PxRect Area) FullscreenLayout(int clientW, int clientH, int remoteW, int remoteH)
     {
         remoteW = Math.Max(1, remoteW);
         remoteH = Math.Max(1, remoteH);
@@ -165,7 +165,7 @@ public static class WindowPlacement
     /// клиппинга); потом clamp к рабочей области. Возвращает
     /// outer-прямоугольник и фактический scale.
     /// </summary>
-    public static (PxRect outer, double scale) PlacePopup(PxRect area,
+    public static (PxRect Area, double Scale) PlacePopup(PxRect area,
         int parentOriginX, int parentOriginY, double parentScale,
         int dx, int dy, int remoteW, int remoteH)
     {

@@ -288,12 +288,12 @@ public sealed class Connection : IDisposable
         }
     }
 
-    public async Task<SessionStatusDto> GetSessionStatusAsync()
+    public async Task<SessionDto> GetSessionStatusAsync()
     {
         // Short timeout: this runs on the UI thread while the app picker waits for the answer. The
         // session grid is cosmetic, so a late reply must not make the window unresponsive.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        return await _http.GetFromJsonAsync<SessionStatusDto>("/api/session/status", SeamlessJson.Options, cts.Token);
+        return await _http.GetFromJsonAsync<SessionDto>("/api/session/status", SeamlessJson.Options, cts.Token);
     }
 
     public async Task<LaunchResponse> LaunchAsync(string app)
@@ -903,8 +903,8 @@ public sealed class Connection : IDisposable
                 var frameStart = Stopwatch.GetTimestamp();
                 FrameHeader header = default;
                 byte[] pixels = null;
-                if (FrameCodec.TryDecodeRented(ms.GetBuffer(), (int)ms.Length, ref header,
-                        ref pixels))
+                if (FrameCodec.TryDecodeRented(ms.GetBuffer(), (int)ms.Length, out header,
+                        out pixels))
                 {
                     // The compressed body size, which is what the wire actually carried (headers and wrapper included).
                     Interlocked.Add(ref _frameWire, ms.Length);

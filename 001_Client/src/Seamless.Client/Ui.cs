@@ -1,0 +1,46 @@
+using System.Windows;
+using System.Windows.Media;
+
+namespace Seamless.Client;
+
+/// <summary>The theme's brushes (App.xaml) and the message boxes every window uses.</summary>
+public static partial class Ui
+{
+    const string Caption = "Seamless";
+
+    public static Brush Muted => Brush("Muted");
+    public static Brush Danger => Brush("Danger");
+    public static Brush Success => Brush("Success");
+    public static Brush Warning => Brush("Warning");
+
+    /// <summary>A brush of the theme by its key; the system's text colour when there is none.</summary>
+    public static Brush Brush(string key) =>
+        Application.Current?.TryFindResource(key) as Brush ?? SystemColors.WindowTextBrush;
+
+    /// <summary>The theme's page and text colours on a window built in code.</summary>
+    public static void ApplyTheme(Window window)
+    {
+        window.Background = Brush("Page");
+        window.Foreground = Brush("Ink");
+    }
+
+    /// <summary>
+    /// A yes/no question: <paramref name="destructive"/> shows the warning sign, <paramref name="assent"/>
+    /// makes "Sim" the default answer (otherwise "Não" is).
+    /// </summary>
+    public static bool Confirm(Window? owner, string text, bool destructive, bool assent) =>
+        Show(owner, text, MessageBoxButton.YesNo, destructive ? MessageBoxImage.Warning : MessageBoxImage.Question,
+            assent ? MessageBoxResult.Yes : MessageBoxResult.No) == MessageBoxResult.Yes;
+
+    public static bool Ask(Window? owner, string text) =>
+        Show(owner, text, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes;
+
+    public static void Info(Window? owner, string text) => Show(owner, text, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK);
+    public static void Warn(Window? owner, string text) => Show(owner, text, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
+    public static void Error(Window? owner, string text) => Show(owner, text, MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
+
+    static MessageBoxResult Show(Window? owner, string text, MessageBoxButton buttons, MessageBoxImage image, MessageBoxResult byDefault) =>
+        owner is { IsLoaded: true }
+            ? MessageBox.Show(owner, text, Caption, buttons, image, byDefault)
+            : MessageBox.Show(text, Caption, buttons, image, byDefault);
+}

@@ -14,7 +14,7 @@ public sealed partial class LoginWindow : Window {
     public string Password => _password.Password;
     public bool ForgetCertificate => _forget.IsChecked == true;
     public LoginWindow(ClientConfig cfg, string? message) : this(cfg, message, false) { }
-    static Label Label(string text, Control target) {
+    internal static Label Label(string text, Control target) {
         AutomationProperties.SetName(target, text.Replace("_", "", StringComparison.Ordinal));
         return new Label {
             Content = new AccessText { Text = text, TextWrapping = TextWrapping.Wrap },

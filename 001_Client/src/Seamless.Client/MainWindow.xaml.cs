@@ -499,6 +499,29 @@ public partial class MainWindow : Window, IDisposable
             await SafeAsync(() => LaunchAsync(app.Id));
     }
 
+    /// <summary>Opens an application on the server: its windows come as the server announces them. One launch at a time;
+    /// after a logoff or a session taken elsewhere, signs in again first.</summary>
+    private async Task LaunchAsync(string app)
+    {
+        if (_launching) return;
+        _launching = true;
+        try
+        {
+            if (_signedOut || _conn is null)
+            {
+                await ConnectAsync();
+                if (_signedOut || _conn is null) return;   // the sign-in did not go through: ConnectAsync said why
+            }
+            var name = (Apps.ItemsSource as IEnumerable<AppInfo>)?.FirstOrDefault(a => a.Id.Equals(app, StringComparison.OrdinalIgnoreCase))?.Name ?? app;
+            Status.Text = $"Abrindo {name}…";
+            var r = await _conn.LaunchAsync(app);
+            Status.Text = r.Ok
+                ? $"{name} foi aberto no servidor: a janela aparece em instantes."
+                : $"O servidor não abriu {name}: {r.Error ?? "motivo não informado"}.";
+        }
+        finally { _launching = false; }
+    }
+
     private async void OnReconnect(object sender, RoutedEventArgs e)
     {
         // "Reconnect now" during an automatic retry: the link skips its pending wait and tries right away.

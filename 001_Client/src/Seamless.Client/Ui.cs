@@ -25,12 +25,15 @@ public static partial class Ui
     }
 
     /// <summary>
-    /// A yes/no question: <paramref name="destructive"/> shows the warning sign, <paramref name="assent"/>
-    /// makes "Sim" the default answer (otherwise "Não" is).
+    /// Asks before going on: <paramref name="assent"/> asks for a yes (Sim/Não) rather than OK/Cancelar;
+    /// <paramref name="destructive"/> shows the warning sign and makes the refusal the default answer.
     /// </summary>
-    public static bool Confirm(Window? owner, string text, bool destructive, bool assent) =>
-        Show(owner, text, MessageBoxButton.YesNo, destructive ? MessageBoxImage.Warning : MessageBoxImage.Question,
-            assent ? MessageBoxResult.Yes : MessageBoxResult.No) == MessageBoxResult.Yes;
+    public static bool Confirm(Window? owner, string text, bool destructive, bool assent)
+    {
+        var (yes, no) = assent ? (MessageBoxResult.Yes, MessageBoxResult.No) : (MessageBoxResult.OK, MessageBoxResult.Cancel);
+        return Show(owner, text, assent ? MessageBoxButton.YesNo : MessageBoxButton.OKCancel,
+            destructive ? MessageBoxImage.Warning : MessageBoxImage.Question, destructive ? no : yes) == yes;
+    }
 
     public static bool Ask(Window? owner, string text) =>
         Show(owner, text, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes;

@@ -265,7 +265,6 @@ public sealed class RemoteWindow : Window
     /// <summary>The text over the frozen picture while the link is down; null takes it away and asks for a fresh picture.</summary>
     public void SetOffline(string? text)
     {
-        var was = _offline;
         _offline = text;
         if (text is not null)
         {
@@ -275,7 +274,7 @@ public sealed class RemoteWindow : Window
             return;
         }
         _overlay.Visibility = Visibility.Collapsed;
-        if (was is not null || _hasPicture) _ = _conn.SendAsync(new RefreshRequest(Id));
+        _ = _conn.SendAsync(new RefreshRequest(Id));
     }
 
     /// <summary>The server closed the window: closes it without telling the server.</summary>
@@ -480,9 +479,8 @@ public sealed class RemoteWindow : Window
     /// </summary>
     public void StartLocalMoveSize(int hit)
     {
-        if (!IsVisible || _offline is not null) return;
         _picture.ReleaseMouseCapture();
-        if (System.Windows.Input.Mouse.LeftButton == MouseButtonState.Pressed)
+        if (IsVisible && System.Windows.Input.Mouse.LeftButton == MouseButtonState.Pressed)
         {
             GetCursorPos(out var at);
             ReleaseCapture();

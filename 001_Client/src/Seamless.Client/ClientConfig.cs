@@ -5,7 +5,8 @@ namespace Seamless.Client;
 
 /// <summary>
 /// The user's settings: client.json in the per-user folder, with web naming. <see cref="Load"/> lays the
-/// SEAMLESS_* values of <see cref="ClientEnvironment"/> over what the file says.
+/// connection given by <see cref="ClientEnvironment"/> (SEAMLESS_SERVER and the rest) over what the file says;
+/// the other SEAMLESS_* values take their precedence where they are used, so a saved config keeps its own.
 /// </summary>
 public sealed class ClientConfig
 {
@@ -46,14 +47,14 @@ public sealed class ClientConfig
         }
         if (ClientEnvironment.Server is { } server)
         {
+            // The saved password and approved certificate belong to the saved server only.
+            if (!server.TrimEnd('/').Equals(cfg.Server.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+                (cfg.Password, cfg.Thumbprint) = ("", "");
             cfg.Server = server;
             cfg.Username = ClientEnvironment.Username ?? cfg.Username;
             cfg.Password = ClientEnvironment.Password ?? cfg.Password;
             cfg.Thumbprint = ClientEnvironment.Thumbprint ?? cfg.Thumbprint;
         }
-        cfg.LogLevel = ClientEnvironment.LogLevel ?? cfg.LogLevel;
-        cfg.Fullscreen = ClientEnvironment.Fullscreen ?? cfg.Fullscreen;
-        cfg.Scale = ClientEnvironment.Scale ?? cfg.Scale;
         return cfg;
     }
 

@@ -158,7 +158,7 @@ public partial class MainWindow : Window, IDisposable
         Reconnect.Visibility = Visibility.Collapsed;
         Status.Text = "Conectando…";
         _cfg = ClientConfig.Load();
-        ClientLog.SetLevel(_cfg.LogLevel);
+        ClientLog.SetLevel(ClientEnvironment.LogLevel ?? _cfg.LogLevel);
         // A link naming a different server drops the saved thumbprint and password and asks for the login again.
         if (App.LinkServer is { } linkServer && !linkServer.Equals(_cfg.Server?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
         {
@@ -594,7 +594,7 @@ public partial class MainWindow : Window, IDisposable
             return;
         }
 
-        ClientLog.SetLevel(cfg.LogLevel);
+        ClientLog.SetLevel(ClientEnvironment.LogLevel ?? cfg.LogLevel);
         ClientLog.Info("Config", $"Settings {(managed ? "applied (not saved: SEAMLESS_* variables)" : "saved")} (log {cfg.LogLevel}, keep {cfg.LogRetentionDays} d, fullscreen {cfg.Fullscreen}, scale {cfg.Scale}, metrics {cfg.ShowMetrics}, connection changed {settings.ConnectionChanged})");
         if (!settings.ConnectionChanged)
         {

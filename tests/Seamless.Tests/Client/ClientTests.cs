@@ -25,20 +25,25 @@ public class ClientTests
         Assert.Contains("\"logRetentionDays\": 30", File.ReadAllText(ClientConfig.FilePath));
 
         Environment.SetEnvironmentVariable("SEAMLESS_FULLSCREEN", "never");
+        Environment.SetEnvironmentVariable("SEAMLESS_SCALE", "200%");
+        ClientConfig.Load().Save();   // as the callers save when SEAMLESS_SERVER is unset: the file keeps its own values
         Environment.SetEnvironmentVariable("SEAMLESS_SERVER", "https://other:8443");
         Environment.SetEnvironmentVariable("SEAMLESS_USER", "bot");
         try
         {
             var cfg = ClientConfig.Load();
-            Assert.Equal(("https://other:8443", "bot", "s", "AB"), (cfg.Server, cfg.Username, cfg.Password, cfg.Thumbprint));
-            Assert.Equal(("never", "125%", true, 30), (cfg.Fullscreen, cfg.Scale, cfg.ShowMetrics, cfg.LogRetentionDays));
+            Assert.Equal(("https://other:8443", "bot", "", ""), (cfg.Server, cfg.Username, cfg.Password, cfg.Thumbprint));
+            Assert.Equal(("always", "125%", true, 30), (cfg.Fullscreen, cfg.Scale, cfg.ShowMetrics, cfg.LogRetentionDays));
+
+            Environment.SetEnvironmentVariable("SEAMLESS_SERVER", "https://SRV:7443/");
+            cfg = ClientConfig.Load();
+            Assert.Equal(("bot", "s", "AB"), (cfg.Username, cfg.Password, cfg.Thumbprint));
             Assert.True(ClientEnvironment.ManagesConnection && cfg.HasCredentials);
         }
         finally
         {
-            Environment.SetEnvironmentVariable("SEAMLESS_FULLSCREEN", null);
-            Environment.SetEnvironmentVariable("SEAMLESS_SERVER", null);
-            Environment.SetEnvironmentVariable("SEAMLESS_USER", null);
+            foreach (var name in new[] { "SEAMLESS_FULLSCREEN", "SEAMLESS_SCALE", "SEAMLESS_SERVER", "SEAMLESS_USER" })
+                Environment.SetEnvironmentVariable(name, null);
         }
         var saved = ClientConfig.Load();
         Assert.Equal(("https://srv:7443", "ana", "always"), (saved.Server, saved.Username, saved.Fullscreen));

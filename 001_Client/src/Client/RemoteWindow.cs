@@ -184,7 +184,7 @@ public sealed class RemoteWindow : Window
     /// </summary>
     public void ApplyFrame(FrameHeader h, byte[] px)
     {
-        _frames++;
+        if (!h.More) _frames++;   // a frame counts once its last fragment arrives
         if (_bitmap is null || _bitmap.PixelWidth != h.FullW || _bitmap.PixelHeight != h.FullH)
         {
             _bitmap = new WriteableBitmap(h.FullW, h.FullH, 96, 96, _colorKey >= 0 ? PixelFormats.Bgra32 : PixelFormats.Bgr32, null);
@@ -298,7 +298,7 @@ public sealed class RemoteWindow : Window
 
     public void SetRemoteCursor(Cursor c) => _picture.Cursor = c;
 
-    /// <summary>The remote caret, in the window's remote pixels, as this window's system caret; all zeros hides it.</summary>
+    /// <summary>The remote caret, in remote screen pixels, as this window's system caret; all zeros hides it.</summary>
     public void SetCaret(CaretChanged c)
     {
         _caret = c;
@@ -311,7 +311,7 @@ public sealed class RemoteWindow : Window
         if (_caret is not { W: > 0, H: > 0 } c || _image.ActualWidth <= 0 || PresentationSource.FromVisual(this) is null) return;
         var (pw, ph) = Picture;
         double kx = _image.ActualWidth / pw, ky = _image.ActualHeight / ph;
-        var at = _image.TranslatePoint(new Point(c.X * kx, c.Y * ky), this);
+        var at = _image.TranslatePoint(new Point((c.X - _remoteX) * kx, (c.Y - _remoteY) * ky), this);
         var dpi = VisualTreeHelper.GetDpi(this);
         CreateCaret(Hwnd, 0, Math.Max(1, (int)Math.Round(c.W * kx * dpi.DpiScaleX)), Math.Max(1, (int)Math.Round(c.H * ky * dpi.DpiScaleY)));
         SetCaretPos((int)Math.Round(at.X * dpi.DpiScaleX), (int)Math.Round(at.Y * dpi.DpiScaleY));
@@ -408,10 +408,12 @@ public sealed class RemoteWindow : Window
 
     /// <summary>
     /// A popup at its remote position relative to its anchor's, from the anchor's picture origin and at its
-    /// scale; without an anchor, on the work area at its remote position.
+    /// scale; without an anchor, on the work area at its remote position. The first anchor becomes its owner, so
+    /// later placements find the same one.
     /// </summary>
     public void PlacePopup(RemoteWindow? anchor)
     {
+        if (anchor is not null && Owner is null) Owner = anchor;
         (PxRect Area, double Scale) placed;
         if (anchor is not null && anchor.PictureOriginPx() is { } origin)
             placed = WindowPlacement.PlacePopup(MonitorHelper.WorkArea(MonitorHelper.MonitorOfWindow(anchor.Hwnd)),

@@ -224,6 +224,7 @@ public partial class MainWindow : Window, IDisposable
             }
 
             _host?.CloseAll();       // new session: close the windows of the previous one
+            _host?.Dispose();        // and free its COM ports, metrics timer and handlers
             _conn?.Dispose();
             var conn = _conn = new Connection(_cfg) { AutoResume = autoResume };
             try

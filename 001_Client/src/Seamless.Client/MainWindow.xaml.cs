@@ -401,15 +401,16 @@ public partial class MainWindow : Window, IDisposable
         if (ended.Kind is "replaced" or "othertab")
         {
             var otherWindow = ended.Kind == "othertab";
+            var parked = otherWindow && !IsActive;   // reconnects on its own as soon as the window is focused again
             _host?.CloseAll();
             _signedOut = true;
             ClientLog.Info("Net", otherWindow ? "Another window of this PC took the session" : "The session was opened on another device");
             Status.Text = ended.Reason;
             LinkText.Text = otherWindow ? "Em uso em outra janela deste computador" : "Sessão aberta em outro aparelho";
-            _parked = otherWindow && !IsActive;   // reconnects on its own as soon as the window is focused again
             Reconnect.Content = "_Reconectar aqui";
             Reconnect.Visibility = Visibility.Visible;
             ShowMain();   // the user must know the session is gone here
+            _parked = parked;   // only now: the activation ShowMain causes must not reconnect and take the session back
             return;
         }
         _signedOut = true;

@@ -152,7 +152,9 @@ internal sealed class NativeHost : IDisposable
             var thumbprint = await WebServerTrust.ConfirmAsync(server, _ui)
                 ?? throw new HelloRefused("O usuário não permitiu este servidor neste computador");
             var conn = new Connection(new ClientConfig { Server = server, Thumbprint = thumbprint }, "Bearer " + req.Token);
-            var who = await conn.GetDeviceIdentityAsync();
+            DeviceWhoAmI who;
+            try { who = await conn.GetDeviceIdentityAsync(); }
+            catch { conn.Dispose(); throw; }   // a refused hello keeps no connection open
             _conn?.Dispose();
             _conn = conn;
             _origin = server;

@@ -75,7 +75,7 @@ public static class SelfTestLatency {
         };
         conn.FrameStats += (wire, decode) => {
             if (!probe.Measuring) return;
-            probe.Bytes += wire; probe.DecodeTicks += decode;
+            lock (probe.Gate) { probe.Bytes += wire; probe.DecodeTicks += decode; }
         };
         conn.FrameReceived += (h, _) => {
             long t = Stopwatch.GetTimestamp();
@@ -183,7 +183,7 @@ public static class SelfTestLatency {
         bool same = got.SequenceEqual(expected);
         log($"BURST INTEGRITY {(same ? "OK" : "FAIL")}: {got.Count} of {expected.Count} lines, " +
             $"{(same ? "identical" : "first difference at line " + (Enumerable.Range(0, Math.Min(got.Count, expected.Count))
-                .FirstOrDefault(i => got[i] != expected[i], -1) + 1))}; " +
+                .FirstOrDefault(i => got[i] != expected[i], Math.Min(got.Count, expected.Count)) + 1))}; " +
             $"typed and saved in {typed:F1}s ({6820 / typed:F0} chars/s)");
     }
 

@@ -86,7 +86,7 @@ public partial class App : Application
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             string bench = st + 2 < args.Length ? args[st + 2] : "Ola mundo, acentos: ação é ótimo! çãõ ÁÉÍ|Segunda linha 0123456789";
-            SelfTest.RunAsync(args[st + 1], bench).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+            SelfTest.RunAsync(args[st + 1], bench).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -148,7 +148,7 @@ public partial class App : Application
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             int pace = wt + 3 < args.Length && int.TryParse(args[wt + 3], out int p2) ? p2 : 0;
             SelfTest.WatchAsync(args[wt + 1], int.Parse(args[wt + 2], System.Globalization.CultureInfo.InvariantCulture), pace)
-                .ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+                .ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -158,7 +158,7 @@ public partial class App : Application
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             SelfTest.HoldAsync(args[hd + 1], int.Parse(args[hd + 2], System.Globalization.CultureInfo.InvariantCulture))
-                .ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+                .ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -168,7 +168,7 @@ public partial class App : Application
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             int key = da + 3 < args.Length && int.TryParse(args[da + 3], out int k) ? k : 40;
-            SelfTest.AppAsync(args[da + 1], args[da + 2], key).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+            SelfTest.AppAsync(args[da + 1], args[da + 2], key).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -178,7 +178,7 @@ public partial class App : Application
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             SelfTestScript.RunAsync(args[sc + 1], args[sc + 2], args[sc + 3])
-                .ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+                .ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -189,7 +189,7 @@ public partial class App : Application
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             string exe = lt + 2 < args.Length ? args[lt + 2] : "notepad";
             string res = lt + 3 < args.Length ? args[lt + 3] : "1920x1040";
-            SelfTestLatency.RunAsync(args[lt + 1], exe, res).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+            SelfTestLatency.RunAsync(args[lt + 1], exe, res).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -199,7 +199,7 @@ public partial class App : Application
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             string exe = fc + 2 < args.Length ? args[fc + 2] : "notepad";
-            SelfTestFlicker.RunAsync(args[fc + 1], exe).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+            SelfTestFlicker.RunAsync(args[fc + 1], exe).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -209,7 +209,7 @@ public partial class App : Application
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             int key = dl + 3 < args.Length && int.TryParse(args[dl + 3], out int kk) ? kk : 40;
-            SelfTestDialogs.RunAsync(args[dl + 1], args[dl + 2], key).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+            SelfTestDialogs.RunAsync(args[dl + 1], args[dl + 2], key).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -218,7 +218,7 @@ public partial class App : Application
         if (cb >= 0 && cb + 2 < args.Length)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            SelfTestCombo.RunAsync(args[cb + 1], args[cb+2]).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.Result)));
+            SelfTestCombo.RunAsync(args[cb + 1], args[cb+2]).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 

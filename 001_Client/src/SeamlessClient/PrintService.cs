@@ -361,13 +361,16 @@ public static class PrintService
         var names = new List<string>();
         var drivers = new List<string>();
         var ports = new List<string>();
+        var listed = false;
         // Every printer that queues jobs: local printers and the user's network printers.
         try
         {
             using var server = new LocalPrintServer();
-            foreach (var q in server.GetPrintQueues(
-                new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }))
+            using var queues = server.GetPrintQueues(
+                new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            foreach (var q in queues)
             {
+                using var queue = q;   // each queue holds a native printer handle
                 names.Add(q.Name);
                 string driver = "", port = "";
                 try
@@ -382,17 +385,19 @@ public static class PrintService
                 drivers.Add(driver);
                 ports.Add(port);
             }
+            listed = true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // No print spooler at all: the default printer may still be read below.
+            ClientLog.Warn("Print", "Could not list the print queues", ex);
         }
         string? defName = null;
         var buf = new char[260];
         var size = buf.Length;
         if (GetDefaultPrinterW(buf, ref size))
             defName = new string(buf, 0, Math.Max(0, size - 1));
-        if (defName is not null && !names.Contains(defName, StringComparer.OrdinalIgnoreCase))
+        if (listed && defName is not null && !names.Contains(defName, StringComparer.OrdinalIgnoreCase))
             defName = null;
         return new PrinterListResult(reqId, names.ToArray(), defName ?? names.FirstOrDefault(),
             drivers.ToArray(), ports.ToArray(), null);

@@ -216,6 +216,7 @@ public sealed class FileLogWriter : IDisposable
         if (_writer is not null && _day == today && _bytes < _maxBytes) return;
         if (_writer is not null && _day == today) _part++; else { _part = 0; _day = today; }
         _writer?.Dispose();
+        _writer = null;   // an open that fails below must not leave the disposed writer in use
         string path;
         do { path = Path.Combine(_dir, $"{_prefix}-{today:yyyyMMdd}{(_part == 0 ? "" : "." + _part)}.log"); }
         while (File.Exists(path) && new FileInfo(path).Length >= _maxBytes && ++_part > 0);

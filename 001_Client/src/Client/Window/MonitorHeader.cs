@@ -27,6 +27,8 @@ internal static class MonitorHelper
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr h);
     [DllImport("user32.dll")] private static extern int GetSystemMetricsForDpi(int index, uint dpi);
     [DllImport("shcore.dll")] private static extern int GetDpiForMonitor(IntPtr mon, int type, out uint x, out uint y);
+    [DllImport("user32.dll")] private static extern bool SystemParametersInfoW(uint action, uint param, out RECT r, uint winIni);
+    [DllImport("user32.dll")] private static extern int GetSystemMetrics(int index);
 
     public static IntPtr MonitorOfWindow(IntPtr hwnd) => MonitorFromWindow(hwnd, DefaultToNearest);
 
@@ -43,8 +45,9 @@ internal static class MonitorHelper
         if (monitor != IntPtr.Zero && GetMonitorInfoW(monitor, ref info))
             return new PxRect(info.rcWork.Left, info.rcWork.Top,
                 info.rcWork.Right - info.rcWork.Left, info.rcWork.Bottom - info.rcWork.Top);
-        var wa = SystemParameters.WorkArea;
-        return new PxRect((int)wa.Left, (int)wa.Top, (int)wa.Width, (int)wa.Height);
+        // SPI_GETWORKAREA: the primary monitor's work area in device px (SystemParameters is in DIPs).
+        SystemParametersInfoW(0x30, 0, out RECT wa, 0);
+        return new PxRect(wa.Left, wa.Top, wa.Right - wa.Left, wa.Bottom - wa.Top);
     }
 
     public static PxRect Bounds(IntPtr monitor)
@@ -53,7 +56,7 @@ internal static class MonitorHelper
         if (monitor != IntPtr.Zero && GetMonitorInfoW(monitor, ref info))
             return new PxRect(info.rcMonitor.Left, info.rcMonitor.Top,
                 info.rcMonitor.Right - info.rcMonitor.Left, info.rcMonitor.Bottom - info.rcMonitor.Top);
-        return new PxRect(0, 0, (int)SystemParameters.PrimaryScreenWidth, (int)SystemParameters.PrimaryScreenHeight);
+        return new PxRect(0, 0, GetSystemMetrics(0), GetSystemMetrics(1)); // SM_CXSCREEN, SM_CYSCREEN: device px
     }
 
     public static uint Dpi(IntPtr monitor)

@@ -14,7 +14,7 @@ public static class SelfTest {
         var log = new StringWriter();
         int result;
         try {
-            result = await RunCoreAsync(outDir, text, s => log.WriteLine(s));
+            result = await RunCoreAsync(outDir, text, s => { lock (log) log.WriteLine(s); });
         } catch (Exception ex) {
             log.WriteLine("EXCEPTION: " + ex);
             result = 2;
@@ -27,6 +27,7 @@ public static class SelfTest {
     public static async Task<int> AppAsync(string outDir, string appId, int seconds) {
         Directory.CreateDirectory(outDir);
         var log = new StringWriter();
+        var result = 0;
         try {
             using var conn = new Connection(ClientConfig.Load());
             var windows = new ConcurrentDictionary<int, WindowOpened>();
@@ -176,8 +177,11 @@ public static class SelfTest {
                                     PrintService.PrintJob(pj with { Printer = physical }, emf);
                                     Log($"PRINT SENT job{jobNo} to physical printer '{physical}' (StartDoc..EndDoc ok)");
                                 } else {
-                                    PrintService.OutputOverride = pdf;
-                                    PrintService.PrintJob(pj, emf);
+                                    // One replay at a time: the output override is shared.
+                                    lock (PdfSinkLock) {
+                                        PrintService.OutputOverride = pdf;
+                                        PrintService.PrintJob(pj, emf);
+                                    }
                                     Log($"PRINT TIMING job{jobNo}: replay into the printer {sw.ElapsedMilliseconds} ms");
                                     await Task.Delay(1500);
                                     Log(File.Exists(pdf)
@@ -224,9 +228,10 @@ public static class SelfTest {
             Log($"windows at the end: {windows.Count} -> " + string.Join(" | ", windows.Values.Select(w => $"{w.Title} ({w.Width}x{w.Height})")));
         } catch (Exception ex) {
             Log("EXCEPTION: " + ex);
+            result = 2;
         }
         File.WriteAllText(Path.Combine(outDir, "app.log"), log.ToString());
-        return 0;
+        return result;
         void Log(string s) { lock (log) log.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {s}"); }
     }
 
@@ -320,6 +325,7 @@ public static class SelfTest {
     }
 
     static readonly object RawSinkLock = new();
+    static readonly object PdfSinkLock = new();
 
     // What the raw test job sends: reset, the text (its "ação" in a single-byte code page),
     // line feeds, then the cut.
@@ -375,6 +381,7 @@ public static class SelfTest {
     public static async Task<int> WatchAsync(string outDir, int seconds, int foreignId) {
         Directory.CreateDirectory(outDir);
         var log = new StringWriter();
+        var result = 0;
         try {
             using var conn = new Connection(ClientConfig.Load());
             var seen = new ConcurrentDictionary<int, string>();
@@ -395,9 +402,10 @@ public static class SelfTest {
             log.WriteLine($"windows visible to this user: {seen.Count} -> {string.Join(", ", seen.Values)}");
         } catch (Exception ex) {
             log.WriteLine("EXCEPTION: " + ex);
+            result = 2;
         }
         File.WriteAllText(Path.Combine(outDir, "watch.log"), log.ToString());
-        return 0;
+        return result;
     }
 
     static async Task<int> RunCoreAsync(string outDir, string text, Action<string> log) {

@@ -117,7 +117,11 @@ public static class SelfTestDialogs
 
             var launch = await conn.LaunchAsync(appId);
             Note($"launch '{appId}' ok={launch.Ok} pid={launch.Pid} error={launch.Error}");
-            if (!launch.Ok) return 1;
+            if (!launch.Ok)
+            {
+                File.WriteAllText(Path.Combine(outDir, "dialog-app.log"), log.ToString());
+                return 1;
+            }
 
             await Task.Delay(TimeSpan.FromSeconds(seconds));
 

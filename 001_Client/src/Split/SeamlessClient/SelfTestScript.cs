@@ -32,6 +32,7 @@ internal static class SelfTestScript
         Directory.CreateDirectory(outDir);
         StringWriter log = new();
         void Log(string s) { lock (log) log.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {s}"); }
+        int result = 0;
         try
         {
             Connection conn = new(ClientConfig.Load(), null);
@@ -311,10 +312,10 @@ internal static class SelfTestScript
 
             finally { conn.Dispose(); }
         }
-        catch (Exception ex) { Log("EXCEPTION: " + ex); }
+        catch (Exception ex) { Log("EXCEPTION: " + ex); result = 1; }
 
         File.WriteAllText(Path.Combine(outDir, "script.log"), log.ToString());
-        return 0;
+        return result;
 
     }
 

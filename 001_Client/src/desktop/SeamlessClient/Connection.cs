@@ -434,6 +434,7 @@ public sealed class Connection : IDisposable
     public async Task ConnectAsync()
     {
         SetStatus(new LinkStatus(LinkState.Connecting, null, 0, 0, null, null));
+        _ended = null;   // a manual connection starts a new session: a later drop is recovered again
         var link = await OpenLinkAsync(_cts.Token);
         StartLink(link);
         TaskForget.Forget(WatchLinkAsync(link), ex => ClientLog.Error("Net", "Link watcher failed", ex));

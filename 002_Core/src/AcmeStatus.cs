@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-
 namespace Seamless.Core;
 
 /// <summary>Resumo de certificado para o envelope da tela.</summary>

@@ -39,7 +39,7 @@ public static partial class LogMerge
         foreach (var (name, date, source) in sources)
         {
             var tag = name.PadRight(18);
-            var last_time = -1;
+            var lastRow = -1;
 
             foreach (var line in source)
             {
@@ -56,14 +56,14 @@ public static partial class LogMerge
                     var level = hook.Groups[2].Value.Contains("fail", StringComparison.OrdinalIgnoreCase) || hook.Groups[2].Value.Contains("error", StringComparison.OrdinalIgnoreCase) ? "WRN" : "INF";
                     rows.Add((at, seq++, $"{at:yyyy-MM-dd HH:mm:ss.fff} {level} {tag} {hook.Groups[2].Value}"));
                 }
-                else if (last_time >= 0)
+                else if (lastRow >= 0)
                 {
-                    rows[last_time] = rows[last_time] with { Line = rows[last_time].Line + Environment.NewLine + line.TrimEnd('\r') };
+                    rows[lastRow] = rows[lastRow] with { Line = rows[lastRow].Line + Environment.NewLine + line.TrimEnd('\r') };
                     continue;
                 }
                 else continue;
 
-                last_time = rows.Count - 1;
+                lastRow = rows.Count - 1;
             }
         }
 

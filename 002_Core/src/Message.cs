@@ -16,7 +16,7 @@ public partial record Message
     public string Type => GetType().Name;
 
     // Keyed on Type here: Message's `t` table (Protocol.cs) is set aside for these options alone.
-    private static readonly JsonSerializerOptions Op = new()
+    private static readonly JsonSerializerOptions JsonOptions = new()
     {
         Converters = { new MessageConverter() },
         TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver
@@ -25,21 +25,21 @@ public partial record Message
         }
     };
 
-    public async Task Send(WebSocket Socket, CancellationToken Ct = default)
+    public async Task Send(WebSocket socket, CancellationToken ct = default)
     {
-        string json = JsonSerializer.Serialize(this, typeof(Message), Op);
+        string json = JsonSerializer.Serialize(this, typeof(Message), JsonOptions);
         byte[] bytes = Gate.Out(Encoding.UTF8.GetBytes(json));
-        await Socket.SendAsync(bytes, WebSocketMessageType.Text, true, Ct);
+        await socket.SendAsync(bytes, WebSocketMessageType.Text, true, ct);
     }
 
-    public static async ValueTask<Message?> Read(WebSocket Socket, CancellationToken Ct = default)
+    public static async ValueTask<Message?> Read(WebSocket socket, CancellationToken ct = default)
     {
         using var stream = new MemoryStream();
         var buffer = new byte[64_000];
 
-        while (Socket.State == WebSocketState.Open)
+        while (socket.State == WebSocketState.Open)
         {
-            var result = await Socket.ReceiveAsync(buffer, Ct);
+            var result = await socket.ReceiveAsync(buffer, ct);
 
             if (result.MessageType == WebSocketMessageType.Close)
             {
@@ -55,14 +55,14 @@ public partial record Message
         }
 
         byte[] bytes = Gate.In(stream.ToArray());
-        return JsonSerializer.Deserialize<Message>(bytes, Op);
+        return JsonSerializer.Deserialize<Message>(bytes, JsonOptions);
     }
 
     private class MessageConverter: JsonConverter<Message>
     {
-        public override Message Read(ref Utf8JsonReader Reader, Type TypeToConvert, JsonSerializerOptions Op)
+        public override Message Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            if (JsonDocument.TryParseValue(ref Reader, out var doc))
+            if (JsonDocument.TryParseValue(ref reader, out var doc))
             {
                 if (doc.RootElement.TryGetProperty("Type", out var type) &&
                     type.GetString() is { } name)
@@ -71,17 +71,17 @@ public partial record Message
 
                     return name switch
                     {
-                        nameof(WorkerLog) => JsonSerializer.Deserialize<WorkerLog>(raw, Op)!,
-                        nameof(WorkerShutdown) => JsonSerializer.Deserialize<WorkerShutdown>(raw, Op)!,
-                        nameof(WorkerHold) => JsonSerializer.Deserialize<WorkerHold>(raw, Op)!,
-                        nameof(MouseInput) => JsonSerializer.Deserialize<MouseInput>(raw, Op)!,
-                        nameof(KeyInput) => JsonSerializer.Deserialize<KeyInput>(raw, Op)!,
-                        nameof(TextInput) => JsonSerializer.Deserialize<TextInput>(raw, Op)!,
-                        nameof(ResizeRequest) => JsonSerializer.Deserialize<ResizeRequest>(raw, Op)!,
-                        nameof(CloseRequest) => JsonSerializer.Deserialize<CloseRequest>(raw, Op)!,
-                        nameof(FocusRequest) => JsonSerializer.Deserialize<FocusRequest>(raw, Op)!,
-                        nameof(RefreshRequest) => JsonSerializer.Deserialize<RefreshRequest>(raw, Op)!,
-                        nameof(FileDialogResult) => JsonSerializer.Deserialize<FileDialogResult>(raw, Op)!,
+                        nameof(WorkerLog) => JsonSerializer.Deserialize<WorkerLog>(raw, options)!,
+                        nameof(WorkerShutdown) => JsonSerializer.Deserialize<WorkerShutdown>(raw, options)!,
+                        nameof(WorkerHold) => JsonSerializer.Deserialize<WorkerHold>(raw, options)!,
+                        nameof(MouseInput) => JsonSerializer.Deserialize<MouseInput>(raw, options)!,
+                        nameof(KeyInput) => JsonSerializer.Deserialize<KeyInput>(raw, options)!,
+                        nameof(TextInput) => JsonSerializer.Deserialize<TextInput>(raw, options)!,
+                        nameof(ResizeRequest) => JsonSerializer.Deserialize<ResizeRequest>(raw, options)!,
+                        nameof(CloseRequest) => JsonSerializer.Deserialize<CloseRequest>(raw, options)!,
+                        nameof(FocusRequest) => JsonSerializer.Deserialize<FocusRequest>(raw, options)!,
+                        nameof(RefreshRequest) => JsonSerializer.Deserialize<RefreshRequest>(raw, options)!,
+                        nameof(FileDialogResult) => JsonSerializer.Deserialize<FileDialogResult>(raw, options)!,
                         _ => throw new JsonException($"Unknown type: {name}")
                     };
                 }
@@ -90,7 +90,7 @@ public partial record Message
             throw new JsonException("No type property or no matching type found");
         }
 
-        public override void Write(Utf8JsonWriter Writer, Message Value, JsonSerializerOptions Options)
-            => JsonSerializer.Serialize(Writer, (object)Value, Value.GetType(), Op);
+        public override void Write(Utf8JsonWriter writer, Message value, JsonSerializerOptions options)
+            => JsonSerializer.Serialize(writer, (object)value, value.GetType(), JsonOptions);
     }
 }

@@ -4,15 +4,15 @@ public enum LinkState
 {
     /// <summary>Not connected yet: nothing has been tried.</summary>
     Offline,
-    /// <summary>Первое подключение.</summary>
+    /// <summary>The first connection.</summary>
     Connecting,
-    /// <summary>Подключено, normal-режим.</summary>
+    /// <summary>Connected, normal mode.</summary>
     Online,
-    /// <summary>Соединение потеряно, идёт переподключение.</summary>
+    /// <summary>The connection was lost and is being restored.</summary>
     Reconnecting,
-    /// <summary>Сервер недоступен: первый запуск (не дождались) или переподключение исчерпано.</summary>
+    /// <summary>The server cannot be reached: the first start timed out, or the reconnection gave up.</summary>
     Failed,
-    /// <summary>Штатное завершение.</summary>
+    /// <summary>Closed normally.</summary>
     Closed,
     /// <summary>The server ended the session on purpose (logoff, taken by another device or window).</summary>
     Ended,

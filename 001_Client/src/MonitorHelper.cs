@@ -1,13 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Windows.Interop;
 
 namespace Seamless.Client;
 
 /// <summary>
-/// Рабочие области/DPI/рамки — измерения Win32 по монитору окна.
-/// Никакая математика размещения здесь не решает: только факты ОС →
+/// Work areas, DPI and frames: the Win32 measurements of a window's monitor.
+/// No placement arithmetic is decided here: only the system's facts, for
 /// <see cref="WindowPlacement"/>.
 /// </summary>
 internal static class MonitorHelper
@@ -38,7 +37,7 @@ internal static class MonitorHelper
     public static IntPtr MonitorOfCursor()
         => GetCursorPos(out POINT p) ? MonitorOfPoint(p.X, p.Y) : IntPtr.Zero;
 
-    /// <summary>Рабочая область монитора (без TaskBar), device px.</summary>
+    /// <summary>The monitor's work area (without the taskbar), device px.</summary>
     public static PxRect WorkArea(IntPtr monitor)
     {
         var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
@@ -62,13 +61,13 @@ internal static class MonitorHelper
     public static uint Dpi(IntPtr monitor)
     {
         if (monitor == IntPtr.Zero || GetDpiForMonitor(monitor, 0, out uint dx, out _) != 0 || dx <= 0)
-            return 96; // DPI не получен — считаем монитор 100%
+            return 96; // no DPI reported: the monitor is taken as 100%
         return dx;
     }
 
     /// <summary>
-    /// Рамка окна по метрикам ОС для DPI монитора (GetSystemMetricsForDpi,
-    /// не хардкод). Верх включает заголовок окна.
+    /// The window frame from the system metrics for the monitor's DPI
+    /// (GetSystemMetricsForDpi, not fixed values). The top includes the caption.
     /// </summary>
     public static FrameInsets Frame(uint dpi)
     {
@@ -76,12 +75,12 @@ internal static class MonitorHelper
         int sizeX = GetSystemMetricsForDpi(SM_CXSIZEFRAME, dpi);
         int sizeY = GetSystemMetricsForDpi(SM_CYSIZEFRAME, dpi);
         int caption = GetSystemMetricsForDpi(SM_CYCAPTION, dpi);
-        int hx = sizeX + padded;
-        int vy = sizeY + padded + caption;
-        return new FrameInsets(hx, vy, hx, hx);
+        int side = sizeX + padded;
+        int top = sizeY + padded + caption;
+        return new FrameInsets(side, top, side, side);
     }
 
-    /// <summary>Внешняя рамка окна (GetWindowRect), device px. null — скрыто/свернуто.</summary>
+    /// <summary>The window's outer rectangle (GetWindowRect), device px; null when hidden or minimized.</summary>
     public static PxRect? OuterRect(IntPtr hwnd)
     {
         if (hwnd == IntPtr.Zero || !IsWindowVisible(hwnd) || IsIconic(hwnd)) return null;
@@ -89,7 +88,7 @@ internal static class MonitorHelper
         return new PxRect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
     }
 
-    /// <summary>OuterRect без требования видимости.</summary>
+    /// <summary>OuterRect without requiring the window to be visible.</summary>
     public static PxRect? OuterRectAny(IntPtr hwnd)
     {
         if (hwnd == IntPtr.Zero || !GetWindowRect(hwnd, out RECT r)) return null;

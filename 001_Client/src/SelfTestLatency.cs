@@ -143,8 +143,8 @@ public static class SelfTestLatency {
     }
 
     // notepad must hold several thousand characters typed in a burst: the client streams
-    // them, the daemon drains its input queue, and frames change constantly while it works
-    // (analysis/typing-burst-lost-text.md). Afterwards the saved file must equal what was
+    // them, the daemon drains its input queue, and frames change constantly while it works.
+    // Afterwards the saved file must equal what was
     // typed — "eventual" is not acceptable.
     static async Task IntegrityAsync(Connection conn, ConcurrentQueue<FileDialogOpened> dialogs,
         string outDir, Action<string> log) {

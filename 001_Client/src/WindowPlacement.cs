@@ -6,7 +6,7 @@ namespace Seamless.Client;
 
 
 /// <summary>
-/// Прямоугольник в device (физических) пикселях, в семантике окна Win32 (GetWindowRect).
+/// A rectangle in device (physical) pixels, with the meaning of a Win32 window rectangle (GetWindowRect).
 /// </summary>
 public readonly record struct PxRect(int X, int Y, int W, int H)
 {
@@ -15,40 +15,40 @@ public readonly record struct PxRect(int X, int Y, int W, int H)
     public bool Intersects(PxRect o) => X < o.Right && o.X < Right && Y < o.Bottom && o.Y < Bottom;
 }
 
-/// <summary>Рамка вокруг client area, device px.</summary>
+/// <summary>The frame around the client area, device px.</summary>
 public readonly record struct FrameInsets(int Left, int Top, int Right, int Bottom)
 {
     public int Horizontal => Left + Right;
     public int Vertical => Top + Bottom;
 }
 
-/// <summary>Окончательное размещение обычного окна.</summary>
+/// <summary>The final placement of a normal window.</summary>
 public readonly record struct NormalPlacement(
-    PxRect Outer,   // внешняя рамка в device px
-    int ClientW,    // размер клиентской области в device px
+    PxRect Outer,   // outer rectangle in device px
+    int ClientW,    // client area size in device px
     int ClientH,
     double Scale);
 
 
 /// <summary>
-/// Размещение окон Seamless по ТЗ v1.3 (geometry-resolve).
-/// ЧИСТАЯ математика: никаких окон/HWND — всё привязано к PxRect «рабочей
-/// области монитора» и измерениям Win32-рамки. Координаты — device px.
+/// Placement of the Seamless windows.
+/// Arithmetic only: no windows or HWNDs; everything is relative to the PxRect of the
+/// monitor's work area and the measured Win32 frame. Coordinates are device px.
 /// </summary>
 public static class WindowPlacement
 {
-    /// <summary>Каскад (23.2.3): сдвиг обычного окна по умолчанию, device px.</summary>
+    /// <summary>Cascade: the default shift of a normal window, device px.</summary>
     public const int CascadeStep = 32;
 
-    /// <summary>Верхняя граница попыток каскада перед тихим clamp'ом (23.2.3).</summary>
+    /// <summary>The most cascade steps before a silent clamp.</summary>
     private const int MaxCascade = 8;
 
-    /// <summary>Порог fullscreen режима auto (23.3): >= 90% рабочей области.</summary>
+    /// <summary>The threshold of the auto fullscreen mode: >= 90% of the work area.</summary>
     public const double FullscreenRatio = 0.9;
 
     /// <summary>
-    /// Стартовый масштаб обычного окна (23.2.2): окно вместе с рамкой целиком
-    /// в рабочей области, без увеличения (масштаб не больше 1).
+    /// The starting scale of a normal window: the window with its frame wholly
+    /// inside the work area, never enlarged (scale at most 1).
     /// </summary>
     public static double FitScale(PxRect area, FrameInsets frame, int clientW, int clientH)
     {
@@ -59,7 +59,7 @@ public static class WindowPlacement
     }
 
     /// <summary>
-    /// 23.3: режим auto/always/never. Только явные условия ТЗ.
+    /// The auto/always/never mode. Only explicit conditions.
     /// </summary>
     public static bool WantsFullscreen(string mode, PxRect area, int remoteW, int remoteH, bool hasOwner)
     {
@@ -69,13 +69,13 @@ public static class WindowPlacement
             "never" => false,
             "always" => big
                 || (!hasOwner && remoteW >= area.W / 2 && remoteH >= area.H / 2),
-            _ => big, // "auto" и неизвестное значение — консервативно
+            _ => big, // "auto" and unknown values: conservative
         };
     }
 
     /// <summary>
-    /// 23.3 letterbox: масштаб только вниз, содержимое по центру клиентской
-    /// области. Возвращает масштаб и прямоугольник содержимого.
+    /// Letterbox: the scale only goes down, the content is centred in the client
+    /// area. Returns the scale and the content rectangle.
     /// </summary>
     public static (double Scale, PxRect Area) FullscreenLayout(int clientW, int clientH, int remoteW, int remoteH)
     {
@@ -88,7 +88,7 @@ public static class WindowPlacement
         return (scale, rect);
     }
 
-    /// <summary>Пересечь outer с рабочей областью: ширина/высота ≤ area, сдвиг внутрь.</summary>
+    /// <summary>Fits outer into the work area: width/height ≤ area, shifted inside.</summary>
     public static PxRect Clamp(PxRect r, PxRect area)
     {
         int w = Math.Min(r.W, area.W);
@@ -98,11 +98,11 @@ public static class WindowPlacement
         return new PxRect(x, y, w, h);
     }
 
-    /// <summary>Центрирование outer-размера w×h в рабочей области.</summary>
+    /// <summary>Centres an outer size w×h in the work area.</summary>
     public static PxRect Center(PxRect area, int w, int h)
         => new PxRect(area.X + (area.W - w) / 2, area.Y + (area.H - h) / 2, w, h);
 
-    /// <summary>Окно вне рабочей области: вернуть в область.</summary>
+    /// <summary>A window outside the work area is brought back into it.</summary>
     public static PxRect EnsureVisible(PxRect r, PxRect area)
     {
         if (!r.Intersects(area)) r = Center(area, Math.Min(r.W, area.W), Math.Min(r.H, area.H));
@@ -110,9 +110,9 @@ public static class WindowPlacement
     }
 
     /// <summary>
-    /// 23.2: смена размера на удалённой стороне. Позиция сохраняется; край,
-    /// который был внутри рабочей области, остаётся внутри неё. Размер не
-    /// больше рабочей области.
+    /// A resize on the remote side. The position is kept; an edge that was
+    /// inside the work area stays inside it. The size is at most the work
+    /// area.
     /// </summary>
     public static PxRect AfterRemoteResize(PxRect old, PxRect wanted, PxRect area)
     {
@@ -127,8 +127,8 @@ public static class WindowPlacement
     }
 
     /// <summary>
-    /// 23.2.2 полный конвейер: fit-scale → outer-размер → центрирование по
-    /// владельцу или каскад (32 device px, ≤ 8 шагов, тихий clamp).
+    /// The whole pipeline: fit scale → outer size → centred on the owner, or
+    /// cascaded (32 device px, ≤ 8 steps, silent clamp).
     /// </summary>
     public static NormalPlacement PlaceNormal(PxRect area, FrameInsets frame,
         int remoteW, int remoteH, PxRect? owner, IReadOnlyList<PxRect> occupied)
@@ -148,11 +148,11 @@ public static class WindowPlacement
         else
         {
             outer = Clamp(Center(area, outerW, outerH), area);
-            // каскад: шаг вправо-вниз от центра
+            // cascade: one step right and down from the centre
             for (int i = 0; i < MaxCascade && occupied.Any(p => Math.Abs(p.X - outer.X) < 8 && Math.Abs(p.Y - outer.Y) < 8); i++)
             {
                 var shifted = Clamp(outer with { X = outer.X + CascadeStep, Y = outer.Y + CascadeStep }, area);
-                if (shifted == outer) break; // упёрлись в край рабочей области — тихий clamp
+                if (shifted == outer) break; // the edge of the work area was reached: silent clamp
                 outer = shifted;
             }
         }
@@ -160,10 +160,9 @@ public static class WindowPlacement
     }
 
     /// <summary>
-    /// 23.2.4: popup в РЕМОУТ-координатах parent с масштабом parent.
-    /// Больше рабочей области — одно уменьшающее отображение (никакого
-    /// клиппинга); потом clamp к рабочей области. Возвращает
-    /// outer-прямоугольник и фактический scale.
+    /// A popup at its REMOTE coordinates within the parent, at the parent's scale.
+    /// Larger than the work area: one shrinking step (no clipping); then clamped
+    /// to the work area. Returns the outer rectangle and the actual scale.
     /// </summary>
     public static (PxRect Area, double Scale) PlacePopup(PxRect area,
         int parentOriginX, int parentOriginY, double parentScale,

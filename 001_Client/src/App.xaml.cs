@@ -66,7 +66,7 @@ public partial class App : Application
         if (local >= 0)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            int port = local + 2 < args.Length && args[local + 1] == "--port" && int.TryParse(args[local + 2], out int p) ? p : 47443;
+            int port = local + 2 < args.Length && args[local + 1] == "--port" && int.TryParse(args[local + 2], out int p) ? p : WebAccess.LocalAgentPort;
             _ = LocalAgent.RunAsync(port, Dispatcher).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)), TaskScheduler.Default);
             return;
         }
@@ -146,7 +146,7 @@ public partial class App : Application
         if (wt >= 0 && wt + 2 < args.Length)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            int pace = wt + 3 < args.Length && int.TryParse(args[wt + 3], out int p2) ? p2 : 0;
+            int pace = wt + 3 < args.Length && int.TryParse(args[wt + 3], out int p) ? p : 0;
             SelfTest.WatchAsync(args[wt + 1], int.Parse(args[wt + 2], System.Globalization.CultureInfo.InvariantCulture), pace)
                 .ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
@@ -167,8 +167,8 @@ public partial class App : Application
         if (da >= 0 && da + 2 < args.Length)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            int key = da + 3 < args.Length && int.TryParse(args[da + 3], out int k) ? k : 40;
-            SelfTest.AppAsync(args[da + 1], args[da + 2], key).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
+            int seconds = da + 3 < args.Length && int.TryParse(args[da + 3], out int s) ? s : 40;
+            SelfTest.AppAsync(args[da + 1], args[da + 2], seconds).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 
@@ -208,8 +208,8 @@ public partial class App : Application
         if (dl >= 0 && dl + 2 < args.Length)
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            int key = dl + 3 < args.Length && int.TryParse(args[dl + 3], out int kk) ? kk : 40;
-            SelfTestDialogs.RunAsync(args[dl + 1], args[dl + 2], key).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
+            int seconds = dl + 3 < args.Length && int.TryParse(args[dl + 3], out int s) ? s : 40;
+            SelfTestDialogs.RunAsync(args[dl + 1], args[dl + 2], seconds).ContinueWith(t => Dispatcher.BeginInvoke(() => Shutdown(t.IsFaulted ? 1 : t.Result)));
             return;
         }
 

@@ -29,8 +29,8 @@ public static class Authenticode
     {
         if (!Accepts(Verify(path), allowUntrustedRoot)) return null;
         try {
-            using var _cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-            return _cert.Thumbprint;
+            using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+            return cert.Thumbprint;
         } catch (System.Security.Cryptography.CryptographicException) { return null; }
     }
 

@@ -215,11 +215,11 @@ internal sealed class ComService : IDisposable
             int baud = BinaryPrimitives.ReadInt32LittleEndian(dcb.AsSpan(4));
             uint flags = BinaryPrimitives.ReadUInt32LittleEndian(dcb.AsSpan(8));
             byte byteSize = dcb[18], parity = dcb[19], stopBits = dcb[20];
-            bool dtr0Output = (flags & 0x4) != 0;
-            bool hwFlow = (flags & 0x100) != 0, swFlow = (flags & 0x200) != 0;
+            bool ctsOutFlow = (flags & 0x4) != 0;
+            bool xonOut = (flags & 0x100) != 0, xonIn = (flags & 0x200) != 0;
             uint dtrControl = (flags >> 4) & 3, rtsControl = (flags >> 12) & 3;
-            bool inputCts = dtr0Output || rtsControl == 2;
-            bool outputFlow = hwFlow || swFlow;
+            bool inputCts = ctsOutFlow || rtsControl == 2;
+            bool xonXoff = xonOut || xonIn;
 
             if (baud > 0)
                 _port.BaudRate = baud;
@@ -227,8 +227,8 @@ internal sealed class ComService : IDisposable
                 _port.DataBits = byteSize;
             _port.Parity = parity switch { 1 => Parity.Odd, 2 => Parity.Even, 3 => Parity.Mark, 4 => Parity.Space, _ => Parity.None };
             _port.StopBits = stopBits switch { 1 => StopBits.OnePointFive, 2 => StopBits.Two, _ => StopBits.One };
-            _port.Handshake = inputCts && outputFlow ? Handshake.RequestToSendXOnXOff
-                : inputCts ? Handshake.RequestToSend : outputFlow ? Handshake.XOnXOff : Handshake.None;
+            _port.Handshake = inputCts && xonXoff ? Handshake.RequestToSendXOnXOff
+                : inputCts ? Handshake.RequestToSend : xonXoff ? Handshake.XOnXOff : Handshake.None;
             _port.DtrEnable = dtrControl != 0;
             if (!inputCts)
                 _port.RtsEnable = rtsControl == 1;

@@ -79,8 +79,8 @@ public sealed class Connection : IDisposable
             CancellationToken cancellationToken)
         {
             var resp = await base.SendAsync(request, cancellationToken);
-            if (resp.Headers.TryGetValues("X-Seamless-Server", out var values))
-                owner._serverFileZstd = values.Any(v => ClientFeatures.Has(v, "zstd-files"));
+            if (resp.Headers.TryGetValues(ClientFeatures.ServerHeaderName, out var values))
+                owner._serverFileZstd = values.Any(v => ClientFeatures.Has(v, ClientFeatures.FileZstd));
             return resp;
         }
     }
@@ -193,9 +193,9 @@ public sealed class Connection : IDisposable
         _http.DefaultRequestHeaders.Authorization = AuthenticationHeaderValue.Parse(_authHeader);
         // Work area, not total area: on a multi-monitor host the total area would size the window
         // across all monitors. The server caps the width at one monitor anyway.
-        if (ScreenInfo.WorkArea() is { } beam)
+        if (ScreenInfo.WorkArea() is { } area)
         {
-            _screenHeader = beam.ToString();
+            _screenHeader = area;
             _http.DefaultRequestHeaders.Add("X-Seamless-Screen", _screenHeader);
         }
     }
@@ -215,7 +215,7 @@ public sealed class Connection : IDisposable
         return seen;
     }
 
-    public static Task<(string Thumbprint, string Error)> ProbeCertificateAsync(string server)
+    public static Task<(string Hash, string Subject)> ProbeCertificateAsync(string server)
         => CertificatePinning.ProbeAsync(server);
 
     /// <summary>Maps transport failures to what the UI can say: bad credentials get their own type.</summary>
@@ -249,7 +249,7 @@ public sealed class Connection : IDisposable
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, "/api/web/device")
             {
-                Headers = { { "X-Seamless-Device", Device.Value } }
+                Headers = { { ClientFeatures.DeviceHeader, Device.Value } }
             };
             using var res = await _http.SendAsync(req, cts.Token);
             res.EnsureSuccessStatusCode();
@@ -261,7 +261,7 @@ public sealed class Connection : IDisposable
 
     public async Task<ClientUpdateDto> GetClientUpdateAsync(CancellationToken ct)
     {
-        using var resp = await _http.GetAsync("/api/client/update", ct);
+        using var resp = await _http.GetAsync(ClientUpdate.InfoPath, ct);
         return resp.IsSuccessStatusCode
             ? await resp.Content.ReadFromJsonAsync<ClientUpdateDto>(SeamlessJson.Options, ct)
             : null;
@@ -269,7 +269,7 @@ public sealed class Connection : IDisposable
 
     public async Task DownloadClientSetupAsync(string path, long maxBytes, CancellationToken ct)
     {
-        using var resp = await _http.GetAsync("/api/client/setup", HttpCompletionOption.ResponseHeadersRead, ct);
+        using var resp = await _http.GetAsync(ClientUpdate.SetupPath, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         if (resp.Content.Headers.ContentLength is { } n && n > maxBytes)
             throw new InvalidDataException($"O instalador oferecido tem {n} bytes (máximo {maxBytes}).");
@@ -360,7 +360,7 @@ public sealed class Connection : IDisposable
                 // Counted as it is written, and only after what it wrote has been flushed: whatever the buffer kept back
                 // when the link goes did not travel either.
                 await using var counted = new CountingWriteStream(target);
-                await using (var z = new ZstdSharp.CompressionStream(counted, level: 3)) await fs.CopyToAsync(z);
+                await using (var z = new ZstdSharp.CompressionStream(counted, level: ClientFeatures.FileZstdLevel)) await fs.CopyToAsync(z);
                 sentCompressed = counted.Count;
             });
             content.Headers.ContentEncoding.Add("zstd");
@@ -422,10 +422,10 @@ public sealed class Connection : IDisposable
 
         // Verified before the caller receives the path: a mismatch deletes nothing on the server,
         // so the same file can still be fetched again.
-        var causght = new FileInfo(localPath).Length;
-        if (causght != written)
-            throw new IOException($"{localPath} has {causght} bytes on disk instead of the {written} received.");
-        ClientLog.Info("Files", $"Saved {localPath} ({causght} bytes, {wire} on the wire{(zstd ? ", zstd" : "")}) in {sw.ElapsedMilliseconds} ms");
+        var onDisk = new FileInfo(localPath).Length;
+        if (onDisk != written)
+            throw new IOException($"{localPath} has {onDisk} bytes on disk instead of the {written} received.");
+        ClientLog.Info("Files", $"Saved {localPath} ({onDisk} bytes, {wire} on the wire{(zstd ? ", zstd" : "")}) in {sw.ElapsedMilliseconds} ms");
     }
 
     // ---- WebSocket link ---------------------------------------------------
@@ -449,17 +449,17 @@ public sealed class Connection : IDisposable
         ws.Options.SetRequestHeader("Authorization", _authHeader);
         if (_screenHeader != null)
             ws.Options.SetRequestHeader("X-Seamless-Screen", _screenHeader);
-        ws.Options.SetRequestHeader("X-Seamless-Features",
+        ws.Options.SetRequestHeader(ClientFeatures.HeaderName,
             "resume,printprops,zstd,batch,com,folders,printcaps,perms,caret" + (ScrollFrames ? ",scroll" : ""));
-        ws.Options.SetRequestHeader("X-Seamless-Instance", _instance);
+        ws.Options.SetRequestHeader(ClientFeatures.InstanceHeader, _instance);
         // The server keys the bookmark by this rather than by the connecting address: behind a
         // shared source address (NAT, a VPN exit node) the address is worthless as an identity.
-        ws.Options.SetRequestHeader("X-Seamless-Device", Device.Value);
+        ws.Options.SetRequestHeader(ClientFeatures.DeviceHeader, Device.Value);
         // One marker for one connection only: a later reconnection of the same socket exists because
         // the first one failed, and the server's retry window may still be open.
         if (AutoResume)
         {
-            ws.Options.SetRequestHeader("X-Seamless-Auto", "1");
+            ws.Options.SetRequestHeader(ClientFeatures.AutoResumeHeader, "1");
             AutoResume = false;
         }
         ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
@@ -902,10 +902,8 @@ public sealed class Connection : IDisposable
 
                 // Binary = frame. Any decodable frame confirms the link.
                 var frameStart = Stopwatch.GetTimestamp();
-                FrameHeader header = default;
-                byte[] pixels = null;
-                if (FrameCodec.TryDecodeRented(ms.GetBuffer(), (int)ms.Length, out header,
-                        out pixels))
+                if (FrameCodec.TryDecodeRented(ms.GetBuffer(), (int)ms.Length, out FrameHeader header,
+                        out byte[] pixels))
                 {
                     // The compressed body size, which is what the wire actually carried (headers and wrapper included).
                     Interlocked.Add(ref _frameWire, ms.Length);

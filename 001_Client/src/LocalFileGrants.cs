@@ -82,7 +82,7 @@ internal static class LocalFileGrants {
             if (!FolderMayHold(full)) return false;
             // Download temporário (ex.: .part) vale se o nome final, sem a última extensão, estiver autorizado.
             var ext = Path.GetExtension(full);
-            if (ext.Length > 1 && g.TryGetValue(full[..^ext.Length], out var base_) && now - base_ < Lifetime) return true;
+            if (ext.Length > 1 && g.TryGetValue(full[..^ext.Length], out var baseSeen) && now - baseSeen < Lifetime) return true;
             return g.Any(e => e.Key.EndsWith(Path.DirectorySeparatorChar) && now - e.Value < Lifetime && full.StartsWith(e.Key, StringComparison.OrdinalIgnoreCase));
         }
     }

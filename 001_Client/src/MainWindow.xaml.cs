@@ -81,8 +81,7 @@ public partial class MainWindow : Window, IDisposable
         var open = new WinForms.ToolStripMenuItem("Abrir aplicativo");
         foreach (var a in Apps.ItemsSource as IEnumerable<AppInfo> ?? [])
         {
-            var info = a;
-            open.DropDownItems.Add(info.Name, null, async (_, _) => await SafeAsync(() => LaunchAsync(info.Id)));
+            open.DropDownItems.Add(a.Name, null, async (_, _) => await SafeAsync(() => LaunchAsync(a.Id)));
         }
         if (open.DropDownItems.Count == 0)
             open.DropDownItems.Add(_conn is null ? "(não conectado)" : "(nenhum aplicativo)").Enabled = false;
@@ -398,9 +397,9 @@ public partial class MainWindow : Window, IDisposable
     private void OnSessionEnded(Connection conn, SessionEnded ended)
     {
         if (!ReferenceEquals(_conn, conn)) return;
-        if (ended.Kind is "replaced" or "othertab")
+        if (ended.Kind is SessionEnded.Replaced or SessionEnded.OtherTab)
         {
-            var otherWindow = ended.Kind == "othertab";
+            var otherWindow = ended.Kind == SessionEnded.OtherTab;
             var parked = otherWindow && !IsActive;   // reconnects on its own as soon as the window is focused again
             _host?.CloseAll();
             _signedOut = true;

@@ -99,11 +99,11 @@ internal sealed class NativeHost : IDisposable
         {
             // Nothing about the user or the server is answered before the page has
             // proved, with its own token, that it is that server's page.
-            case "status":
+            case NativeHostOps.Status:
                 await ReplyAsync(new NativeHostReply(req.Id, true,
                     Hello: new NativeHostHello(Version, _user ?? string.Empty, Features)));
                 break;
-            case "hello":
+            case NativeHostOps.Hello:
                 if (Interlocked.Exchange(ref _helloBusy, 1) == 1)
                     await ReplyAsync(new NativeHostReply(req.Id, false,
                         Error: "Já há uma autorização em andamento"));
@@ -145,9 +145,9 @@ internal sealed class NativeHost : IDisposable
     {
         try
         {
-            var server = ValidationServer(_pageOrigin, req.Server)
+            var server = TrustedServer(_pageOrigin, req.Server)
                 ?? throw new HelloRefused("A página não é do servidor que ela informou");
-            if (!WebAccess.IsWellFormed(req.Token) || !req.Token.StartsWith("sld_", StringComparison.Ordinal))
+            if (!WebAccess.IsWellFormed(req.Token) || !req.Token.StartsWith(WebAccess.DeviceTokenPrefix, StringComparison.Ordinal))
                 throw new HelloRefused("Token de dispositivo inválido");
             var thumbprint = await WebServerTrust.ConfirmAsync(server, _ui)
                 ?? throw new HelloRefused("O usuário não permitiu este servidor neste computador");
@@ -178,7 +178,7 @@ internal sealed class NativeHost : IDisposable
     /// <summary>The server URL this computer may trust for a given extension page, or null.</summary>
     /// <remarks>The origin is taken from the port the browser used, not from what the page said; only an https
     /// page whose origin is the server it claims gets one.</remarks>
-    internal static string? ValidationServer(string pageOrigin, string? claimed)
+    internal static string? TrustedServer(string pageOrigin, string? claimed)
     {
         if (!pageOrigin.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return null;
         if (!SameOrigin(pageOrigin, claimed)) return null;

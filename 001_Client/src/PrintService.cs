@@ -419,7 +419,7 @@ public static class PrintService
         var m = (byte[])target.Clone();
         if (fields is not { Length: >= 102 } || fields == target) return m;
         var flags = BitConverter.ToUInt32(fields, 72); // dmFields
-        var fields2 = new[]
+        var mergeable = new[]
         {
             (Flag: 0x1u, Off: 76, Len: 2),   // DM_ORIENTATION
             (0x2u, 78, 2),                   // DM_PAPERSIZE
@@ -439,7 +439,7 @@ public static class PrintService
         };
         uint chosen = BitConverter.ToUInt32(m, 72);
         int dst = BitConverter.ToUInt16(m, 68), src = BitConverter.ToUInt16(fields, 68); // dmSize
-        foreach (var (flag, off, len) in fields2)
+        foreach (var (flag, off, len) in mergeable)
         {
             if ((flags & flag) == 0 || off + len > Math.Min(dst, src)
                 || off + len > Math.Min(m.Length, fields.Length)) continue;
@@ -470,9 +470,9 @@ public static class PrintService
             if (dc == IntPtr.Zero) return null;
             try
             {
-                var dx = GetDeviceCaps(dc, LOGPIXELSX);
-                var dyy = GetDeviceCaps(dc, LOGPIXELSY);
-                if (dx <= 0 || dyy <= 0) return null;
+                var dpiX = GetDeviceCaps(dc, LOGPIXELSX);
+                var dpiY = GetDeviceCaps(dc, LOGPIXELSY);
+                if (dpiX <= 0 || dpiY <= 0) return null;
                 var pw = GetDeviceCaps(dc, PHYSICALWIDTH);
                 var ph = GetDeviceCaps(dc, PHYSICALHEIGHT);
                 var hres = GetDeviceCaps(dc, HORZRES);
@@ -481,10 +481,10 @@ public static class PrintService
                 var oy = GetDeviceCaps(dc, PHYSICALOFFSETY);
                 return new[]
                 {
-                    Hundredths(pw, dx), Hundredths(ph, dyy),          // physical page, 1/100 mm
-                    Hundredths(ox, dx), Hundredths(oy, dyy),          // unprintable margins
-                    Hundredths(Math.Max(0, pw - hres - ox), dx),
-                    Hundredths(Math.Max(0, ph - vres - oy), dyy),
+                    Hundredths(pw, dpiX), Hundredths(ph, dpiY),       // physical page, 1/100 mm
+                    Hundredths(ox, dpiX), Hundredths(oy, dpiY),       // unprintable margins
+                    Hundredths(Math.Max(0, pw - hres - ox), dpiX),
+                    Hundredths(Math.Max(0, ph - vres - oy), dpiY),
                 };
             }
             finally { DeleteDC(dc); }
@@ -534,11 +534,11 @@ public static class PrintService
             for (int i = 0; i < req.Caps.Length; i++)
             {
                 var cap = req.Caps[i];
-                var ew = CapElementSize(cap);
+                var elementSize = CapElementSize(cap);
                 var n = DeviceCapabilitiesW(req.Printer, port, (ushort)cap, IntPtr.Zero, devmodePtr);
                 counts[i] = n;
-                if (ew == 0 || n <= 0 || n > 4096) continue; // flags, or unanswered
-                var list = Marshal.AllocHGlobal(n * ew);
+                if (elementSize == 0 || n <= 0 || n > 4096) continue; // flags, or unanswered
+                var list = Marshal.AllocHGlobal(n * elementSize);
                 try
                 {
                     var r = DeviceCapabilitiesW(req.Printer, port, (ushort)cap, list, devmodePtr);
@@ -546,7 +546,7 @@ public static class PrintService
                     r = Math.Min(r, n);
                     // The count is the number of rows copied.
                     counts[i] = r;
-                    data[i] = new byte[r * ew];
+                    data[i] = new byte[r * elementSize];
                     Marshal.Copy(list, data[i], 0, data[i].Length);
                 }
                 finally { Marshal.FreeHGlobal(list); }
@@ -663,8 +663,8 @@ public static class PrintService
     {
         // RAW is the printer's own language: the bytes go to the spooler unchanged.
         var data = File.ReadAllBytes(rawPath);
-        var h = OpenPrinterW(job.Printer, out var hPrinter, IntPtr.Zero);
-        if (!h) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nao foi possivel abrir a impressora '" + job.Printer + "'");
+        var opened = OpenPrinterW(job.Printer, out var hPrinter, IntPtr.Zero);
+        if (!opened) throw new Win32Exception(Marshal.GetLastWin32Error(), "Nao foi possivel abrir a impressora '" + job.Printer + "'");
         bool started = false;
         try
         {

@@ -547,7 +547,7 @@ public sealed class RemoteHost : IDisposable
         }
         // Only top-level windows get a taskbar button; windows of an already mirrored
         // window do not, or the taskbar would fill with repeated buttons.
-        var onBar = !o.IsPopup && (o.Parent == 0 || !_windows.TryGetValue(o.Parent, out var only) || only.IsPopup);
+        var onBar = !o.IsPopup && (o.Parent == 0 || !_windows.TryGetValue(o.Parent, out var parentWindow) || parentWindow.IsPopup);
         var win = new RemoteWindow(_conn, o, onBar);
         win.SetRemoteCursor(_cursor);
 

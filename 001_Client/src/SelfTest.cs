@@ -207,7 +207,7 @@ public static class SelfTest {
             conn.ScrollFrames = true;
             // Report this screen first, like a real client does at connect, so applications that
             // centre or size themselves on it get the right area.
-            Log("screen reported to the server: " + (ScreenInfo.WorkArea()?.ToString() ?? "none"));
+            Log("screen reported to the server: " + (ScreenInfo.WorkArea() ?? "none"));
             var begun = DateTime.UtcNow;
             await conn.ConnectAsync();
             await Task.Delay(TimeSpan.FromSeconds(1.5));

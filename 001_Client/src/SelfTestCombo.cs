@@ -141,14 +141,14 @@ public static class SelfTestCombo
             Save("main-initial", mainId);
 
             // 1) clique no combo simples: abre a lista e NÃO muda a seleção
-            WindowOpened Mv() => windows[mainId];
-            int listCx = Mv().ScreenX + ComboX + 160; // meio do combo da lista
-            int listCy = Mv().ScreenY + ListY + 10;
+            WindowOpened MainWin() => windows[mainId];
+            int listCx = MainWin().ScreenX + ComboX + 160; // meio do combo da lista
+            int listCy = MainWin().ScreenY + ListY + 10;
             WindowOpened? Popup() => windows.Values.Where(w => w.IsPopup && w.Parent == mainId).OrderByDescending(w => w.Id).FirstOrDefault();
             async Task Mouse(string action, string button, int sx, int sy, int delta = 0)
             {
                 WindowOpened? current = Popup();
-                WindowOpened t = current is { } p && sx >= p.ScreenX && sx < p.ScreenX + p.Width && sy >= p.ScreenY && sy < p.ScreenY + p.Height ? p : Mv();
+                WindowOpened t = current is { } p && sx >= p.ScreenX && sx < p.ScreenX + p.Width && sy >= p.ScreenY && sy < p.ScreenY + p.Height ? p : MainWin();
                 await conn.SendAsync(new MouseInput(t.Id, action, button, sx - t.ScreenX, sy - t.ScreenY, delta));
             }
 
@@ -178,8 +178,8 @@ public static class SelfTestCombo
             async Task ClickOutside()
             {
                 // clicar e soltar um pouco fora do combo: fecha a lista lá dentro
-                int ox = Mv().ScreenX + 200;
-                int oy = Mv().ScreenY + 270;
+                int ox = MainWin().ScreenX + 200;
+                int oy = MainWin().ScreenY + 270;
                 await Click(ox, oy);
                 await Task.Delay(400);
             }
@@ -194,15 +194,15 @@ public static class SelfTestCombo
 
             // a lista: largura do combo, logo abaixo da borda inferior, alinhada à esquerda, ~5 itens
             int itemH = 13;
-            int listTop = Mv().ScreenY + ListY + 22;
-            int listLeft = Mv().ScreenX + ComboX;
+            int listTop = MainWin().ScreenY + ListY + 22;
+            int listLeft = MainWin().ScreenX + ComboX;
             if (pop is not null)
             {
                 Log($"POPUP id={pop.Id} parent={pop.Parent} {pop.Width}x{pop.Height} at {pop.ScreenX},{pop.ScreenY} title='{pop.Title}'");
                 Check(pop.Parent == mainId, "a lista chegou como popup (WindowOpened IsPopup) com o pai correto");
                 Check(Math.Abs(pop.Width - ComboW) <= 4, $"largura da lista = largura do combo ({pop.Width} x {ComboW})");
                 Check(Math.Abs(pop.ScreenX - listLeft) <= 3, $"lista alinhada à esquerda do combo (dx={pop.ScreenX - listLeft})");
-                int gap = pop.ScreenY - (Mv().ScreenY + ListY);
+                int gap = pop.ScreenY - (MainWin().ScreenY + ListY);
                 Check(gap >= 16 && gap <= 40, $"lista fica ABAIXO do combo, logo após a borda inferior (dy={gap})");
                 Check(pop.Height >= 60, $"lista com altura de ~5 itens ({pop.Height})");
                 itemH = Math.Max(8, (pop.Height - 2) / 5);
@@ -248,17 +248,17 @@ public static class SelfTestCombo
             Check(Popup() == null, "o popup sumiu no cliente depois do clique fora");
 
             // 4) combo editável: clicar no texto NÃO abre; clicar na seta ABRE; escolha fecha
-            await Click(Mv().ScreenX + ComboX + 100, Mv().ScreenY + EditY + 10); // no texto
+            await Click(MainWin().ScreenX + ComboX + 100, MainWin().ScreenY + EditY + 10); // no texto
             List<string> onText = await Since();
             Check(!Has(onText, "CBN_DROPDOWN", null, null), "combo editável: clicar no texto não abre a lista");
-            await Click(Mv().ScreenX + ComboX + ComboW - 9, Mv().ScreenY + EditY + 10); // na seta
+            await Click(MainWin().ScreenX + ComboX + ComboW - 9, MainWin().ScreenY + EditY + 10); // na seta
             await Task.Delay(800);
             WindowOpened? popEdit = Popup();
             List<string> editDrop = await Since();
             Check(Has(editDrop, "CBN_DROPDOWN", null, "EDIT"), "combo editável: a seta abriu a lista no servidor");
             if (popEdit is not null)
             {
-                Check(Math.Abs(popEdit.ScreenX - listLeft) <= 3 && popEdit.ScreenY > Mv().ScreenY + EditY, $"lista do combo editável alinhada e abaixo do combo ({popEdit.ScreenX},{popEdit.ScreenY})");
+                Check(Math.Abs(popEdit.ScreenX - listLeft) <= 3 && popEdit.ScreenY > MainWin().ScreenY + EditY, $"lista do combo editável alinhada e abaixo do combo ({popEdit.ScreenX},{popEdit.ScreenY})");
                 int editItemH = Math.Max(8, (popEdit.Height - 2) / 5);
                 await Click(popEdit.ScreenX + 100, popEdit.ScreenY + 1 + (4 * editItemH) + (editItemH / 2));
                 List<string> editPick = await Since();

@@ -130,10 +130,10 @@ public static class SelfTestDialogs
 
             Check(saves >= 1, $"save dialog event reached the client ({saves})");
             Check(opens >= 1, $"open dialog event reached the client ({opens})");
-            var orphanDialogs = dialogs.Keys.Where(windows.ContainsKey).ToList();
-            Check(orphanDialogs.Count == 0, orphanDialogs.Count == 0
+            var mirroredDialogs = dialogs.Keys.Where(windows.ContainsKey).ToList();
+            Check(mirroredDialogs.Count == 0, mirroredDialogs.Count == 0
                 ? "file dialogs were hidden (never mirrored as a window)"
-                : "file dialog also mirrored as a window: " + string.Join(",", orphanDialogs));
+                : "file dialog also mirrored as a window: " + string.Join(",", mirroredDialogs));
 
             if (savedLocal != null)
             {

@@ -99,8 +99,8 @@ public static class SelfTestLatency {
         await conn.ConnectAsync();
         await Task.Delay(1500);
         var before = windows.Keys.ToHashSet();
-        var st = await conn.LaunchAsync(appId);
-        log($"launch '{appId}' ok={st.Ok} pid={st.Pid} error={st.Error}");
+        var launch = await conn.LaunchAsync(appId);
+        log($"launch '{appId}' ok={launch.Ok} pid={launch.Pid} error={launch.Error}");
         // wait for the app's main window: the latest non-popup window that arrived after the launch.
         // The new window keeps arriving until it settles (e.g. an .lnk opening its document
         // grows from the small target-less window); settled = the same candidate for 3 s.

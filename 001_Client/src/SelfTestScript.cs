@@ -116,7 +116,7 @@ internal static class SelfTestScript
                 SelfTest.ApplyToSurface(s.Px, h, px);
             };
             conn.ScrollFrames = true;
-            Log("screen reported to the server: " + (ScreenInfo.WorkArea()?.ToString() ?? "none"));
+            Log("screen reported to the server: " + (ScreenInfo.WorkArea() ?? "none"));
             await conn.ConnectAsync();
             await Task.Delay(1500);
             long lastAction = Stopwatch.GetTimestamp();
@@ -136,17 +136,17 @@ internal static class SelfTestScript
 
                 string[] parts = line.Split(' ', 2);
                 string arg = parts.Length > 1 ? parts[1] : "";
-                string[] n = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
                 // 'p' prefix = forward to the popup window most recently opened (menu, tooltip, combo).
                 // We prefix rather than needing a parameter per command because focus/click/etc already took ARG as their rest-of-line
                 // the choice is made when the command runs, not when the script is written
                 bool popup = false;
                 if (parts[0] is "pclick" or "pmove" or "phover") { popup = true; parts[0] = parts[0][1..]; }
-                WindowOpened? first = popup
+                WindowOpened? target = popup
                     ? windows.Values.Where(w => w.IsPopup).OrderByDescending(w => openedAt.GetValueOrDefault(w.Id)).FirstOrDefault()
                     : NewestWindow();
-                Log($"> {(parts[0] == "text" ? $"text <{arg.Length} caracteres>" : line)}" + (first is null ? "" : $"  [janela #{first.Id} '{first.Title}' {first.Width}x{first.Height}]"));
+                Log($"> {(parts[0] == "text" ? $"text <{arg.Length} caracteres>" : line)}" + (target is null ? "" : $"  [janela #{target.Id} '{target.Title}' {target.Width}x{target.Height}]"));
                 // 'wait'/'until' don't count as actions, so 'until' measures from the last real one
                 if (parts[0] is not ("wait" or "until")) lastAction = Stopwatch.GetTimestamp();
 
@@ -184,9 +184,8 @@ internal static class SelfTestScript
 
                     // shortcut: down the keys in order, up the keys in reverse order
                     case "chord":
-                        string[] keys = n;
-                        for (int i = 0; i < keys.Length; i++) await conn.SendAsync(new KeyInput(true, Num(keys[i])));
-                        foreach (string k in n.Reverse()) await conn.SendAsync(new KeyInput(false, Num(k)));
+                        for (int i = 0; i < words.Length; i++) await conn.SendAsync(new KeyInput(true, Num(words[i])));
+                        foreach (string k in words.Reverse()) await conn.SendAsync(new KeyInput(false, Num(k)));
                         await WaitFrame("chord"); break;
 
                     case "key":
@@ -195,38 +194,38 @@ internal static class SelfTestScript
                         await WaitFrame("key"); break;
 
                     case "click" or "dbl" or "rclick":
-                        if (first is null) break;
+                        if (target is null) break;
                         string b = parts[0] == "rclick" ? "r" : "l";
-                        int x = Num(n[0]);
-                        int y = Num(n[1]);
+                        int x = Num(words[0]);
+                        int y = Num(words[1]);
 
-                        await conn.SendAsync(new FocusRequest(first.Id));
-                        await conn.SendAsync(new MouseInput(first.Id, "move", b, x, y, 0));
+                        await conn.SendAsync(new FocusRequest(target.Id));
+                        await conn.SendAsync(new MouseInput(target.Id, "move", b, x, y, 0));
                         for (int i = 0; i < (parts[0] == "dbl" ? 2 : 1); i++)
                         {
-                            await conn.SendAsync(new MouseInput(first.Id, "down", b, x, y, 0));
-                            await conn.SendAsync(new MouseInput(first.Id, "up", b, x, y, 0));
+                            await conn.SendAsync(new MouseInput(target.Id, "down", b, x, y, 0));
+                            await conn.SendAsync(new MouseInput(target.Id, "up", b, x, y, 0));
                         }
                         await WaitFrame(parts[0]); break;
 
                     case "down" or "up":
-                        if (first is null) break;
-                        await conn.SendAsync(new MouseInput(first.Id, parts[0], "l", Num(n[0]), Num(n[1]), 0));
+                        if (target is null) break;
+                        await conn.SendAsync(new MouseInput(target.Id, parts[0], "l", Num(words[0]), Num(words[1]), 0));
                         await WaitFrame(parts[0]); break;
 
                     case "move":
-                        if (first is null) break;
-                        await conn.SendAsync(new MouseInput(first.Id, "move", "l", Num(n[0]), Num(n[1]), 0));
+                        if (target is null) break;
+                        await conn.SendAsync(new MouseInput(target.Id, "move", "l", Num(words[0]), Num(words[1]), 0));
                         await WaitFrame("move"); break;
 
                     case "hover":
-                        if (first is null) break;
-                        int x1 = Num(n[0]), y1 = Num(n[1]), x2 = Num(n[2]), y2 = Num(n[3]), steps = Math.Max(1, Num(n[4]));
+                        if (target is null) break;
+                        int x1 = Num(words[0]), y1 = Num(words[1]), x2 = Num(words[2]), y2 = Num(words[3]), steps = Math.Max(1, Num(words[4]));
                         t0 = Stopwatch.GetTimestamp();
                         for (int i = 0; i <= steps; i++)
                         {
                             // gedit computes which character it's on on MouseOver
-                            await conn.SendAsync(new MouseInput(first.Id, "move", "l", x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps, 0));
+                            await conn.SendAsync(new MouseInput(target.Id, "move", "l", x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps, 0));
                             await Task.Delay(16);
                         }
                         await WaitFrame("hover", t0); break;
@@ -242,7 +241,7 @@ internal static class SelfTestScript
                             Directory.CreateDirectory(arg);
                             res = new FileDialogResult(fd.DialogId, arg, null, true);
                         }
-                        else if (n[0] == "staged") res = new FileDialogResult(fd.DialogId, arg[7..], arg[7..], false);
+                        else if (words[0] == "staged") res = new FileDialogResult(fd.DialogId, arg[7..], arg[7..], false);
                         else if (fd.Kind == "open" && File.Exists(arg))
                         {
                             string local = arg, staged = await conn.UploadAsync(arg);

@@ -21,7 +21,7 @@ internal sealed class NativeHost : IDisposable
     internal static readonly string Version =
         typeof(NativeHost).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             .Split('+')[0] ?? "?";
-    private static readonly string[] Features = ["printprops", "com", "folders", "printcaps"];
+    private static readonly string[] Features = [ClientFeatures.PrinterProperties, ClientFeatures.SerialPorts, ClientFeatures.Folders, ClientFeatures.PrinterCaps];
     private readonly Func<Task<byte[]?>> _read;
     private readonly Func<byte[], Task> _write;
     private readonly System.Windows.Threading.Dispatcher _ui;

@@ -1,9 +1,8 @@
-namespace Seamless.Client;
-
 using System.Collections.Concurrent;
-
 using System.IO;
 using Seamless.Core;
+
+namespace Seamless.Client;
 
 /// <summary>
 /// Scripted end-to-end test: connect, launch Notepad, type, save, save again, open, print.

@@ -150,7 +150,7 @@ public static class SelfTestPlacement
             Check(WindowPlacement.WantsFullscreen("auto", scr.Area, scr.Area.W, scr.Area.H, false),
                 scr.Name + ": auto - janela do tamanho da area abre cheia", log, "");
             Check(WindowPlacement.WantsFullscreen(null, scr.Area, 1920, 1040, false)
-                  == (1920 >= scr.Area.W * 0.9 && 1040 >= scr.Area.H * 0.9),
+                  == (1920 >= scr.Area.W * WindowPlacement.FullscreenRatio && 1040 >= scr.Area.H * WindowPlacement.FullscreenRatio),
                 scr.Name + ": auto - 1920x1040 segue a regra de 90%", log, "");
             Check(!WindowPlacement.WantsFullscreen("auto", scr.Area, 800, 600, false),
                 scr.Name + ": auto - formulario 800x600 nao abre cheio", log, "");
@@ -171,8 +171,7 @@ public static class SelfTestPlacement
                 ch = ch - fr.Top + fr.Bottom;
                 // exato: janela do tamanho da area de tela cheia
                 // 0,0: cliente = area -> 1:1, ocupa a area inteira
-                int fullW = cw, fullH = ch;
-                var exact = WindowPlacement.FullscreenLayout(cw, ch, fullW, fullH);
+                var exact = WindowPlacement.FullscreenLayout(cw, ch, cw, ch);
                 Check(exact.Scale == 1.0 && exact.Area == new PxRect(0, 0, cw, ch),
                     scr.Name + ": tela cheia com tamanhos iguais e 1:1", log, exact.ToString());
                 // janela maior (1920x1200): reduz mantendo a razao
